@@ -13,8 +13,9 @@ public static class Program
         // Faults in tasks nobody awaited, such as the fire-and-forget reloads, are marked observed
         // so they are silently dropped.
         TaskScheduler.UnobservedTaskException += (_, e) => e.SetObserved();
-        // Any unhandled exception ends the process with exit code 0.
-        AppDomain.CurrentDomain.UnhandledException += (_, _) => Environment.Exit(0);
+        // Any unhandled exception ends the process with exit code 1, so whatever started it sees
+        // the failure.
+        AppDomain.CurrentDomain.UnhandledException += (_, _) => Environment.Exit(1);
         var result = BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
         // Exits explicitly with the lifetime's result instead of waiting for other foreground
         // threads to end.

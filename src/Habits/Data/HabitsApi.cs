@@ -58,7 +58,7 @@ public sealed class HabitsApi
         return (Model.ParseState(json), locked);
     }
 
-    public async Task<(IReadOnlyList<Entry> Entries, bool HasMore)?> PagesAsync(string? before = null)
+    public async Task<(IReadOnlyList<Entry> Entries, bool HasOlder)?> PagesAsync(string? before = null)
     {
         // The before cursor is appended as it is, with no URL encoding.
         var (_, json) = await account.AppApiAsync(HttpMethod.Get,

@@ -13,7 +13,7 @@ public sealed class AccountPage : UserControl
         this.window = window;
         Content = Ui.Page(Ui.Stack(16,
             Ui.Title(L10n.L("dq_account")), ProfileCard(), AppearanceCard(),
-            Ui.Card(Ui.Stack(4, Ui.Strong(L10n.L("version")), Ui.Body($"{AppIdentity.Version} ({AppIdentity.Build})", true)))));
+            Ui.Card(Ui.Stack(4, Ui.Strong(L10n.L("version")), Ui.Body($"{App.Version} ({App.Build})", true)))));
     }
 
     /// <summary>

@@ -242,7 +242,7 @@ public sealed class JournalPage : UserControl
         // When loading more, the new pages are appended after the ones already shown; otherwise
         // the list is replaced. A null result leaves the current list and the older-pages flag
         // unchanged.
-        pages = more ? [.. pages, .. page.Value.Pages] : [.. page.Value.Pages];
+        pages = more ? [.. pages, .. page.Value.Entries] : [.. page.Value.Entries];
         hasOlder = page.Value.HasOlder;
         Fill();
     }
