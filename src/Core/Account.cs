@@ -23,7 +23,8 @@ public sealed class Account(string appId, Settings settings)
 
     public string? ApiBase { get; init; }
     private string AppBase => ApiBase ?? "https://" + _appId + ".zaldadex.com";
-    private const string Site = "https://zaldadex.com";
+    // HABITS_API points the sign-in site at another host, such as a stand-in on this machine.
+    private static readonly string Site = Environment.GetEnvironmentVariable("HABITS_API") ?? "https://zaldadex.com";
 
     public Profile? Profile { get; private set; } = Profile.From(Parse(settings.Get("profile")));
     public bool Busy { get; private set; }

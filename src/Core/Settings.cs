@@ -11,7 +11,10 @@ public sealed class Settings
 
     public Settings(string app)
     {
-        Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZaldaDex", app);
+        // Create: on a new account with no ~/.local/share yet, the plain call gives "" and the
+        // files would land in the working directory.
+        Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,
+            Environment.SpecialFolderOption.Create), "ZaldaDex", app);
         Directory.CreateDirectory(Folder);
         file = Path.Combine(Folder, "settings.json");
         try

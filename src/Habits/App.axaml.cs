@@ -23,8 +23,11 @@ public sealed class App : Application
         JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Resources", "habits-demo.json")))?[key];
 
     public static Settings Settings { get; } = new("Habits");
-    public static Account Account { get; } = new("habits", Settings);
-    public static NativeApi Native { get; } = new("habits", Version, Build, DataFormat, Settings, null, "linux");
+    // HABITS_API, when set, replaces the maker's hosts for the app's API and the release endpoint.
+    static readonly string? ApiHost = Environment.GetEnvironmentVariable("HABITS_API");
+    public static Account Account { get; } = new("habits", Settings) { ApiBase = ApiHost };
+    public static NativeApi Native { get; } = new("habits", Version, Build, DataFormat, Settings,
+        ApiHost is null ? null : ApiHost + "/api/_native", "linux");
     public static HabitsApi Api { get; } = new(Account, Settings);
 
     public override void Initialize()

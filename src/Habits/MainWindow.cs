@@ -104,8 +104,15 @@ public sealed class MainWindow : Window
         Content = layout;
 
         // Account changes may be raised off the UI thread, so the reload is posted to the
-        // dispatcher.
-        App.Account.Changed += () => Dispatcher.UIThread.Post(() => _ = ReloadAsync());
+        // dispatcher. Busy going on and off raises them too; only a change of profile reloads, so
+        // a sign-in form keeps its fields and its error.
+        var shown = App.Account.Profile;
+        App.Account.Changed += () => Dispatcher.UIThread.Post(() =>
+        {
+            if (Equals(shown, App.Account.Profile)) return;
+            shown = App.Account.Profile;
+            _ = ReloadAsync();
+        });
         // A --tab value that is unknown gives -1, which Math.Max turns into the first tab. Setting
         // the index raises SelectionChanged, so a page is shown before any data has loaded.
         nav.SelectedIndex = Math.Max(0, Array.IndexOf(tabs, StartArgument("--tab") ?? "today"));
@@ -121,6 +128,8 @@ public sealed class MainWindow : Window
         // This call is not awaited. Until it finishes, State is null and the page shows a progress
         // bar.
         _ = ReloadAsync();
+        // The saved profile is brought up to date; a token the server no longer knows signs out.
+        _ = App.Account.RefreshAsync();
         if (StartArgument("--shot") is { } shot)
         {
             // A screenshot run returns here and skips the update check, so an update window cannot
