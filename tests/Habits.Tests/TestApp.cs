@@ -1,7 +1,11 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 
@@ -11,15 +15,44 @@ using Avalonia.VisualTree;
 namespace ZaldaDex.Habits.Tests;
 
 /// The program's own app builder, headless, with its settings folder in a fresh temporary
-/// directory.
+/// directory, pointed at the stand-in server (stubs/Server) on a free loopback port and at
+/// stubs/xdg-open for the browser.
 public static class TestApp
 {
+    public static string Stub { get; private set; } = "";
+    public static readonly HttpClient Http = new();
+
     public static AppBuilder BuildAvaloniaApp()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME",
             Directory.CreateTempSubdirectory("habits-tests").FullName);
+        StartStub();
         return Program.BuildAvaloniaApp().UseSkia()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+    }
+
+    static void StartStub()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(root.FullName, "stubs"))) root = root.Parent!;
+        var stubs = Path.Combine(root.FullName, "stubs");
+        var server = Directory.GetFiles(Path.Combine(stubs, "Server", "bin"), "Server.dll", SearchOption.AllDirectories)
+            .OrderByDescending(File.GetLastWriteTimeUtc).First();
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        var process = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { server, port.ToString() } })!;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => process.Kill();
+        Stub = $"http://127.0.0.1:{port}";
+        Environment.SetEnvironmentVariable("HABITS_API", Stub);
+        Environment.SetEnvironmentVariable("PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+        for (var i = 0; i < 100; i++)
+        {
+            try { Http.GetStringAsync(Stub + "/api/app/v1/auth/providers").Wait(); return; }
+            catch (AggregateException) { Thread.Sleep(100); }
+        }
+        throw new InvalidOperationException("the stand-in server did not start");
     }
 
     /// Runs the dispatcher until the condition holds, for work that waits on the network.
@@ -37,7 +70,7 @@ public static class TestApp
 
     /// Every text a person sees in the window: text blocks, button captions and field hints.
     public static List<string> Texts(Control root) =>
-        root.GetVisualDescendants().Select(v => v switch
+        root.GetVisualDescendants().Where(v => v.IsEffectivelyVisible).Select(v => v switch
         {
             TextBlock t => t.Text,
             TextPresenter p => p.Text,
@@ -45,10 +78,60 @@ public static class TestApp
             _ => null,
         }).OfType<string>().ToList();
 
+    public static bool Shows(Control root, string text) => Texts(root).Any(t => t.Contains(text));
+
     public static T Find<T>(Control root, Func<T, bool> match) where T : Visual =>
         root.GetVisualDescendants().OfType<T>().First(match);
 
     public static Button Button(Control root, string text) =>
-        Find<Button>(root, b => b.Content as string == text
-            || (b.Content as TextBlock)?.Text == text);
+        Find<Button>(root, b => b.IsEffectivelyVisible && (b.Content as string == text
+            || (b.Content as TextBlock)?.Text == text));
+
+    public static void Click(Control root, string text) =>
+        Button(root, text).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+
+    public static TextBox Field(Control root, string hint) => Find<TextBox>(root, b => b.Watermark == hint);
+
+    /// The dialog the window has open, once it shows.
+    public static Window Dialog(Window owner)
+    {
+        Until(() => owner.OwnedWindows.Count > 0);
+        var dialog = owner.OwnedWindows[^1];
+        Until(() => dialog.IsVisible);
+        return dialog;
+    }
+
+    /// Picks a page in the navigation column, as a click there does.
+    public static void Tab(Window window, string label)
+    {
+        var nav = Find<ListBox>(window, _ => true);
+        nav.SelectedItem = nav.Items.OfType<ListBoxItem>().First(i => (i.Content as TextBlock)?.Text == label);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// A window on the given page with nobody signed in, in English.
+    public static MainWindow SignedOutWindow(string tab = "Today")
+    {
+        if (App.Account.SignedIn)
+        {
+            var signOut = App.Account.SignOutAsync();
+            Until(() => signOut.IsCompleted);
+        }
+        Core.L10n.Use("en");
+        var window = new MainWindow();
+        window.Show();
+        Tab(window, tab);
+        Until(() => Shows(window, "Continue with Google"));
+        return window;
+    }
+
+    public static MainWindow SignedInWindow(string email, string tab = "Today")
+    {
+        var window = SignedOutWindow(tab);
+        Field(window, "E-mail").Text = email;
+        Field(window, "Password").Text = "habits123";
+        Click(window, "Sign in");
+        Until(() => App.Account.SignedIn);
+        return window;
+    }
 }

@@ -9,11 +9,9 @@ public class WindowTests
     [AvaloniaFact]
     public void SignedOutWindowShowsTheNavigationAndTheSignInPage()
     {
-        var window = new MainWindow();
-        window.Show();
-        Until(() => Texts(window).Contains("Sign in to Habits"));
+        var window = SignedOutWindow();
         var texts = Texts(window);
-        Assert.Subset(texts.ToHashSet(), new HashSet<string> { "Today", "Habits", "Journal", "Account", "E-mail", "Password", "Sign in" });
+        Assert.Subset(texts.ToHashSet(), new HashSet<string> { "Today", "Habits", "Journal", "Account", "Sign in to Habits", "E-mail", "Password", "Sign in" });
         window.Close();
     }
 }
