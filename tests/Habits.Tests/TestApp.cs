@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Controls;
@@ -20,6 +21,7 @@ namespace ZaldaDex.Habits.Tests;
 public static class TestApp
 {
     public static string Stub { get; private set; } = "";
+    public static Process StubProcess { get; private set; } = null!;
     public static readonly HttpClient Http = new();
 
     public static AppBuilder BuildAvaloniaApp()
@@ -42,8 +44,10 @@ public static class TestApp
         free.Start();
         var port = ((IPEndPoint)free.LocalEndpoint).Port;
         free.Stop();
-        var process = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { server, port.ToString() } })!;
+        var process = StubProcess = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { server, port.ToString() } })!;
         AppDomain.CurrentDomain.ProcessExit += (_, _) => process.Kill();
+        // stubs/xdg-open writes the URLs it is given to $TMPDIR/xdg-open.log.
+        Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateTempSubdirectory("habits-open").FullName);
         Stub = $"http://127.0.0.1:{port}";
         Environment.SetEnvironmentVariable("HABITS_API", Stub);
         Environment.SetEnvironmentVariable("PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
@@ -90,6 +94,15 @@ public static class TestApp
     public static void Click(Control root, string text) =>
         Button(root, text).RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
 
+    /// A mouse click in the middle of a control, as a person makes it.
+    public static void Press(Window window, Visual control)
+    {
+        var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, Avalonia.Input.MouseButton.Left);
+        window.MouseUp(at, Avalonia.Input.MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
     public static TextBox Field(Control root, string hint) => Find<TextBox>(root, b => b.Watermark == hint);
 
     /// The dialog the window has open, once it shows.
@@ -124,6 +137,26 @@ public static class TestApp
         Until(() => Shows(window, "Continue with Google"));
         return window;
     }
+
+    /// A window with a new account that signed up in the browser and was marked paid, on the
+    /// given page once its data has loaded.
+    public static MainWindow PaidWindow(string tab = "Today")
+    {
+        var window = SignedOutWindow(tab);
+        Click(window, "No account? Sign up");
+        Until(() => App.Account.SignedIn, 20);
+        MarkPaid(App.Account.Profile!.Email);
+        var reload = window.ReloadAsync();
+        Until(() => reload.IsCompleted && window.State is not null);
+        return window;
+    }
+
+    public static void MarkPaid(string email) =>
+        Http.PostAsJsonAsync(Stub + "/_test/paid", new { email }).Result.EnsureSuccessStatusCode();
+
+    /// Waits for a write the page started to land and the page to be drawn again.
+    public static void Reloaded(MainWindow window, Func<Data.HabitsState, bool> done) =>
+        Until(() => window.State is { } s && done(s));
 
     public static MainWindow SignedInWindow(string email, string tab = "Today")
     {
