@@ -40,5 +40,6 @@ app.Use(async (context, next) =>
 
 SignIn.Map(app, people);
 var api = AppApi.Group(app, people);
-AppApi.Map(api, people, (who, context) => new System.Text.Json.Nodes.JsonObject { ["lock"] = "none" });
+AppApi.Map(api, people, Journal.State);
+Journal.Map(api, people);
 app.Run();
