@@ -124,8 +124,9 @@ public sealed class NativeApi
         try
         {
             using var content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
-            // The response status is not checked; only thrown errors are caught.
-            await Http.PostAsync(Base + "/events", content);
+            // The response status is not checked; only thrown errors are caught. Not resumed on
+            // the UI thread, which Closed blocks while it waits.
+            await Http.PostAsync(Base + "/events", content).ConfigureAwait(false);
         }
         catch (Exception) { }
     }
