@@ -3,7 +3,8 @@
 //
 //     dotnet run --project stubs/Server -- PORT [--accounts FILE] [--releases FILE]
 //
-// It listens on 127.0.0.1:PORT only. The accounts come from accounts.json beside it, or FILE.
+// It listens on 127.0.0.1:PORT only. The accounts come from accounts.json beside it, or FILE;
+// the releases it offers from the JSON array in the file after --releases, or none.
 using Stub;
 
 var port = int.Parse(args[0]);
@@ -42,4 +43,5 @@ SignIn.Map(app, people);
 var api = AppApi.Group(app, people);
 AppApi.Map(api, people, Journal.State);
 Journal.Map(api, people);
+Releases.Map(app, Option("--releases"));
 app.Run();

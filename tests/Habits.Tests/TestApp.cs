@@ -22,6 +22,8 @@ public static class TestApp
 {
     public static string Stub { get; private set; } = "";
     public static Process StubProcess { get; private set; } = null!;
+    /// The release list the stand-in serves, a JSON array that tests rewrite.
+    public static readonly string Releases = Path.GetTempFileName();
     public static readonly HttpClient Http = new();
 
     public static AppBuilder BuildAvaloniaApp()
@@ -40,11 +42,12 @@ public static class TestApp
         var stubs = Path.Combine(root.FullName, "stubs");
         var server = Directory.GetFiles(Path.Combine(stubs, "Server", "bin"), "Server.dll", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc).First();
+        File.WriteAllText(Releases, "[]");
         var free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
         var port = ((IPEndPoint)free.LocalEndpoint).Port;
         free.Stop();
-        var process = StubProcess = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { server, port.ToString() } })!;
+        var process = StubProcess = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { server, port.ToString(), "--releases", Releases } })!;
         AppDomain.CurrentDomain.ProcessExit += (_, _) => process.Kill();
         // stubs/xdg-open writes the URLs it is given to $TMPDIR/xdg-open.log.
         Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateTempSubdirectory("habits-open").FullName);
