@@ -264,6 +264,9 @@ public sealed class MainWindow : Window
     /// <summary>Switches the right-hand page to the given section.</summary>
     public void Show(string tag)
     {
+        // The labels follow the language, which a sign-in can change.
+        foreach (var item in nav.Items.OfType<ListBoxItem>())
+            ((TextBlock)item.Content!).Text = L10n.L(item.Tag as string == "account" ? "dq_account" : "tab_" + item.Tag);
         // The account page is always reachable, whether or not the person is signed in or the data
         // has loaded.
         if (tag == "account")
