@@ -56,6 +56,7 @@ public class SignInTests
         Until(() => App.Settings.Get("theme") == "dark");
         Assert.Equal(ThemeVariant.Dark, App.Current!.RequestedThemeVariant);
         Assert.Equal("de", L10n.Language);
+        Until(() => Shows(window, "Heute") && Shows(window, "Konto"));
         L10n.Use("en");
         window.Close();
     }
