@@ -33,9 +33,11 @@ public static class AppApi
     public record PaidBody(string? Email);
 
     public static DateOnly Today => DateOnly.FromDateTime(DateTime.Now);
-    static string DayOf(DateOnly d) => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+    public static string DayOf(DateOnly d) => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+    public static DateOnly? ParseDay(string? day) =>
+        DateOnly.TryParseExact(day, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : null;
     static DateOnly Monday(DateOnly d) => d.AddDays(-(((int)d.DayOfWeek + 6) % 7));
-    static IResult Error(string text, int status = 400) => Results.Json(new { error = text }, statusCode: status);
+    public static IResult Error(string text, int status = 400) => Results.Json(new { error = text }, statusCode: status);
 
     /// The app's API group: every call needs a signed-in account with a subscription.
     public static RouteGroupBuilder Group(WebApplication app, People people)
@@ -85,8 +87,7 @@ public static class AppApi
         api.MapPost("/habits/{id:int}/check", (int id, CheckBody body, HttpContext context) =>
         {
             if (Find(people, context, id) is not { } habit) return Error("No such habit.", 404);
-            if (!DateOnly.TryParseExact(body.Day, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var day))
-                return Error("That is not a day.");
+            if (ParseDay(body.Day) is not { } day) return Error("That is not a day.");
             if (day > Today) return Error("A day in the future can't be ticked yet.");
             if (day < Today.AddDays(-BackDays)) return Error($"Only the last {BackDays} days can be changed.");
             if (body.Done) habit.Days.Add(day); else habit.Days.Remove(day);

@@ -1,7 +1,7 @@
 // A stand-in for the app's journal API: pages, the passphrase lock and unlock tokens, in memory
 // for each account of the stand-in. Not the real service.
-using System.Globalization;
 using System.Text.Json.Nodes;
+using static Stub.AppApi;
 
 namespace Stub;
 
@@ -21,8 +21,6 @@ public static class Journal
     public record PageBody(string? Day, int? Mood, string? Note, string[]? Stickers, string? Category, string? Event);
     public record LockBody(string? Action, string? Phrase, string? NewPhrase, string? Confirm);
 
-    static IResult Error(string text, int status = 400) => Results.Json(new { error = text }, statusCode: status);
-
     static bool Locked(Person who, HttpContext context) =>
         who.Phrase is not null && !(who.Unlocks.TryGetValue(context.Request.Headers["X-Journal-Unlock"].ToString(), out var until)
             && until > DateTime.UtcNow);
@@ -31,7 +29,7 @@ public static class Journal
     public static JsonObject State(Person who, HttpContext context)
     {
         if (Locked(who, context)) return new JsonObject { ["lock"] = "locked" };
-        var today = AppApi.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        var today = AppApi.DayOf(AppApi.Today);
         return new JsonObject
         {
             ["lock"] = who.Phrase is null ? "none" : "open",
@@ -47,8 +45,7 @@ public static class Journal
         {
             var who = people.ByToken(context)!;
             if (Locked(who, context)) return Error("The journal is locked.", 403);
-            if (!DateOnly.TryParseExact(body.Day, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var day))
-                return Error("That is not a day.");
+            if (AppApi.ParseDay(body.Day) is not { } day) return Error("That is not a day.");
             if (day > AppApi.Today) return Error("A page can't be written for a day that hasn't come yet.");
             if (body.Mood is < 1 or > 5) return Error("A mood goes from 1 to 5.");
             who.Pages[body.Day!] = new JsonObject

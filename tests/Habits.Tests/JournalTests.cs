@@ -21,12 +21,6 @@ public class JournalTests
         Assert.True(saved.Result.Ok);
     }
 
-    static void Reload(MainWindow window)
-    {
-        var reload = window.ReloadAsync();
-        Until(() => reload.IsCompleted);
-    }
-
     static void Lock(MainWindow window, string button, string phrase = "", string newPhrase = "")
     {
         Click(window, "🔒 Journal lock");

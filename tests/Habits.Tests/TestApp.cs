@@ -149,9 +149,15 @@ public static class TestApp
         Click(window, "No account? Sign up");
         Until(() => App.Account.SignedIn, 20);
         MarkPaid(App.Account.Profile!.Email);
-        var reload = window.ReloadAsync();
-        Until(() => reload.IsCompleted && window.State is not null);
+        Reload(window);
+        Until(() => window.State is not null);
         return window;
+    }
+
+    public static void Reload(MainWindow window)
+    {
+        var reload = window.ReloadAsync();
+        Until(() => reload.IsCompleted);
     }
 
     public static void MarkPaid(string email) =>
