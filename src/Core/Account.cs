@@ -97,10 +97,10 @@ public sealed class Account(string appId, Settings settings)
             + "&redirect=" + Uri.EscapeDataString("http://127.0.0.1:" + port + "/connected")
             + (signUp ? "&mode=signup" : "")
             + (with == "google" || with == "apple" ? "&with=" + with : "");
-        Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         Busy = true; Changed?.Invoke();
         try
         {
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
             using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(10));
             var answer = await WaitForAnswerAsync(listener, doneTitle, doneText, timeout.Token);
             // A missing or different state counts as a failed sign-in, not as a retry; the wait
@@ -391,14 +391,14 @@ public sealed class Account(string appId, Settings settings)
             // Closing standard input is required even with nothing to write; secret-tool store
             // waits for end of input.
             p.StandardInput.Close();
-            // Output is read fully before waiting, so a full pipe cannot block the child while
-            // this waits on it.
-            var output = p.StandardOutput.ReadToEnd();
+            // Output is read while this waits, so a full pipe cannot block the child, and a child
+            // that never exits cannot hold this past the wait.
+            var output = p.StandardOutput.ReadToEndAsync();
             // After five seconds the process is killed and treated as not run, so a locked or
             // absent keyring falls through to the file.
             if (!p.WaitForExit(5000)) { p.Kill(); return null; }
             ok = p.ExitCode == 0;
-            return output;
+            return output.Result;
         }
         catch (Exception) { return null; }
     }

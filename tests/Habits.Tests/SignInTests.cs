@@ -65,12 +65,26 @@ public class SignInTests
     public void SignOutNeedsConfirmingAndASignInSurvivesARestart()
     {
         var window = SignedInWindow("ana@example.com", "Account");
-        Until(() => Shows(window, "ana@example.com"));
+        // The typed e-mail shows in the sign-in form too, so this waits for the profile card.
+        Until(() => Shows(window, "Sign out"));
         Click(window, "Sign out");
         Click(Dialog(window), "Cancel");
         Until(() => window.OwnedWindows.Count == 0);
         // A new Account over the same settings folder is the program started again.
         Assert.True(new Account("habits", App.Settings).SignedIn);
+        // A keyring prompt nobody answers: secret-tool never exits, and after five seconds the
+        // token file answers instead.
+        var keyring = Directory.CreateTempSubdirectory("habits-keyring").FullName;
+        File.WriteAllText(Path.Combine(keyring, "secret-tool"), "#!/bin/sh\nexec sleep 60\n");
+        File.SetUnixFileMode(Path.Combine(keyring, "secret-tool"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", keyring + ":" + path);
+        try
+        {
+            var restarted = Task.Run(() => new Account("habits", App.Settings).SignedIn);
+            Assert.True(restarted.Wait(TimeSpan.FromSeconds(15)) && restarted.Result);
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
 
         Click(window, "Sign out");
         Click(Dialog(window), "Sign out");
