@@ -39,10 +39,9 @@ public class HabitsTests
             Tab(window, tab);
             Assert.True(Shows(window, "This account has no Habits subscription.") && Shows(window, "Retry"));
         }
-        var log = Path.Combine(Path.GetTempPath(), "xdg-open.log");
-        File.Delete(log);
+        File.Delete(OpenLog);
         Click(window, "Subscribe");
-        Until(() => File.Exists(log) && File.ReadAllText(log).Contains("https://product.example"));
+        Until(() => Opened("https://product.example"));
         window.Close();
     }
 

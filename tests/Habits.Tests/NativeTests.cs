@@ -19,7 +19,6 @@ public class NativeTests
     [AvaloniaFact]
     public void ANewerReleaseShowsTheUpdateButtonAndARequiredOneOpensItsWindow()
     {
-        var log = Path.Combine(Path.GetTempPath(), "xdg-open.log");
         File.WriteAllText(Releases, Newer.Replace("LOWEST", "1"));
         try
         {
@@ -30,13 +29,13 @@ public class NativeTests
             var update = Dialog(window);
             Assert.Equal(["What's new in 0.3.0", "• Darker dark", "What's new in 0.2.0", "• Faster start"],
                 Texts(update).Where(t => t.StartsWith("What's new") || t.StartsWith("•")));
-            File.Delete(log);
+            File.Delete(OpenLog);
             Click(update, "Close");
             Until(() => window.OwnedWindows.Count == 0);
             Click(window, "Update available");
             Click(Dialog(window), "Update now");
-            Until(() => File.Exists(log) && File.ReadAllText(log).Contains("https://downloads.example/0.3.0"));
-            Assert.DoesNotContain("0.2.0", File.ReadAllText(log));
+            Until(() => Opened("https://downloads.example/0.3.0"));
+            Assert.False(Opened("0.2.0"));
             window.Close();
 
             File.WriteAllText(Releases, Newer.Replace("LOWEST", "2"));

@@ -25,6 +25,10 @@ public static class TestApp
     /// The release list the stand-in serves, a JSON array that tests rewrite.
     public static readonly string Releases = Path.GetTempFileName();
     public static readonly HttpClient Http = new();
+    /// Where stubs/xdg-open writes the URLs it is given, in the TMPDIR set below.
+    public static string OpenLog => Path.Combine(Path.GetTempPath(), "xdg-open.log");
+
+    public static bool Opened(string url) => File.Exists(OpenLog) && File.ReadAllText(OpenLog).Contains(url);
 
     public static AppBuilder BuildAvaloniaApp()
     {
