@@ -25,8 +25,8 @@ public sealed class App : Application
     public static Settings Settings { get; } = new("Habits");
     // HABITS_API, when set, replaces the maker's hosts for the app's API and the release endpoint.
     static readonly string? ApiHost = Environment.GetEnvironmentVariable("HABITS_API");
-    public static Account Account { get; } = new("habits", Settings) { ApiBase = ApiHost };
-    public static NativeApi Native { get; } = new("habits", Version, Build, DataFormat, Settings,
+    public static Account Account { get; } = new(AppId, Settings) { ApiBase = ApiHost };
+    public static NativeApi Native { get; } = new(AppId, Version, Build, DataFormat, Settings,
         ApiHost is null ? null : ApiHost + "/api/_native", "linux");
     public static HabitsApi Api { get; } = new(Account, Settings);
 
