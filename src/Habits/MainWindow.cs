@@ -7,6 +7,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using ZaldaDex.Core;
+using ZaldaDex.Habits.Data;
 using ZaldaDex.Habits.Pages;
 
 namespace ZaldaDex.Habits;
@@ -51,13 +52,13 @@ public sealed class MainWindow : Window
     /// </summary>
     readonly string[] tabs = ["today", "habits", "journal", "account"];
     DispatcherTimer? bannerTimer;
-    ZaldaDex.Core.UpdateInfo? updateInfo;
+    UpdateInfo? updateInfo;
     string? refused;
     bool loadFailed;
     bool active = true;
 
     /// <summary>What the server returned for this account, and whether we have any.</summary>
-    public ZaldaDex.Habits.Data.HabitsState? State { get; private set; }
+    public HabitsState? State { get; private set; }
 
     public MainWindow()
     {
@@ -138,7 +139,7 @@ public sealed class MainWindow : Window
             return;
         }
         if (!App.Demo)
-            CheckForUpdateAsync();
+            _ = CheckForUpdateAsync();
     }
 
     /// <summary>A development switch read from the command line, e.g. <c>--shot /tmp/a.png</c>.</summary>
@@ -153,11 +154,11 @@ public sealed class MainWindow : Window
     string CurrentTag => (nav.SelectedItem as ListBoxItem)?.Tag as string ?? "today";
 
     /// <summary>Waits for the view to be laid out, paints the window, writes it to a file and closes.</summary>
-    async System.Threading.Tasks.Task SaveShotAsync(string file)
+    async Task SaveShotAsync(string file)
     {
         // The fixed 2.5 second wait gives the first load time to finish before the window is
         // captured.
-        await System.Threading.Tasks.Task.Delay(2500);
+        await Task.Delay(2500);
         // The size uses the window bounds truncated to whole pixels and takes no account of the
         // render scaling.
         using var bitmap = new RenderTargetBitmap(new PixelSize((int)Bounds.Width, (int)Bounds.Height));
@@ -183,7 +184,7 @@ public sealed class MainWindow : Window
 
     /// <summary>Reports an outcome and, on success, reloads so every page shows the saved data.</summary>
     /// <returns>Whether it worked.</returns>
-    public async System.Threading.Tasks.Task<bool> AfterAsync(ZaldaDex.Habits.Data.HabitsApi.Result result,
+    public async Task<bool> AfterAsync(HabitsApi.Result result,
         string? success = "")
     {
         if (result.Ok)
@@ -198,11 +199,11 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>Fetches the current data and redraws.  Stays on what it had if nothing came back.</summary>
-    public async System.Threading.Tasks.Task ReloadAsync()
+    public async Task ReloadAsync()
     {
         if (App.Demo)
         {
-            State = ZaldaDex.Habits.Data.Model.ParseState(App.DemoPart("state"));
+            State = Model.ParseState(App.DemoPart("state"));
             Show(CurrentTag);
             return;
         }
@@ -250,7 +251,7 @@ public sealed class MainWindow : Window
         return panel;
     }
 
-    async System.Threading.Tasks.Task CheckForUpdateAsync()
+    async Task CheckForUpdateAsync()
     {
         updateInfo = await App.Native.CheckForUpdateAsync(L10n.Language);
         if (updateInfo is null)
