@@ -45,7 +45,7 @@ public static class JournalParts
             HorizontalAlignment = HorizontalAlignment.Left,
         };
         var note = new TextBox { Watermark = L10n.L("note_hint"), AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, MinHeight = 90, MaxLength = 2000, Text = page?.Note ?? "" };
-        var stickers = new TextBox { Text = string.Join(" ", page?.Stickers ?? (string[])[]) };
+        var stickers = new TextBox { Text = string.Join(" ", page?.Stickers ?? []) };
         var category = new AutoCompleteBox { Text = page?.Category ?? "", ItemsSource = s.Categories, FilterMode = AutoCompleteFilterMode.Contains, MinimumPrefixLength = 0 };
         var ev = new TextBox { MaxLength = 80, Text = page?.Event ?? "" };
         var stack = Ui.Stack(10);

@@ -270,9 +270,7 @@ public sealed class JournalPage : UserControl
 
             var card = Ui.Card(head, 12);
             card.Cursor = new Cursor(StandardCursorType.Hand);
-            // A local copy is captured so each card's handler opens its own entry.
-            var entry = p;
-            card.PointerPressed += async (_, _) => await WriteAsync(entry);
+            card.PointerPressed += async (_, _) => await WriteAsync(p);
             list.Children.Add(card);
         }
 
