@@ -6,7 +6,7 @@ namespace ZaldaDex.Habits.Data;
 public sealed record Habit(
     int Id,
     string Title,
-    string Emoji,
+    string? Emoji,
     string Schedule,
     int PerWeek,
     IReadOnlySet<string> Days,
@@ -31,12 +31,12 @@ public sealed record Entry(
     int? Mood,
     string Note,
     IReadOnlyList<string> Stickers,
-    string Category,
-    string Event);
+    string? Category,
+    string? Event);
 
 public sealed record HabitsState(
     string Today,
     IReadOnlyList<Habit> Habits,
-    string? Lock,
-    Entry TodayPage,
+    string Lock,
+    Entry? TodayPage,
     IReadOnlyList<string> Categories);

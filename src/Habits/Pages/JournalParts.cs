@@ -10,7 +10,7 @@ namespace ZaldaDex.Habits.Pages;
 
 public static class JournalParts
 {
-    public static StackPanel Editor(MainWindow window, HabitsState s, string day, Entry? page, bool compact, bool pickDay, Action onSaved)
+    public static StackPanel Editor(MainWindow window, HabitsState s, string day, Entry? page, bool compact, bool pickDay, Action? onSaved)
     {
         int? mood = page?.Mood;
         var moodBar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
