@@ -29,7 +29,7 @@ public static class Journal
     public static JsonObject State(Person who, HttpContext context)
     {
         if (Locked(who, context)) return new JsonObject { ["lock"] = "locked" };
-        var today = AppApi.DayOf(AppApi.Today);
+        var today = DayOf(Today);
         return new JsonObject
         {
             ["lock"] = who.Phrase is null ? "none" : "open",
@@ -45,8 +45,8 @@ public static class Journal
         {
             var who = people.ByToken(context)!;
             if (Locked(who, context)) return Error("The journal is locked.", 403);
-            if (AppApi.ParseDay(body.Day) is not { } day) return Error("That is not a day.");
-            if (day > AppApi.Today) return Error("A page can't be written for a day that hasn't come yet.");
+            if (ParseDay(body.Day) is not { } day) return Error("That is not a day.");
+            if (day > Today) return Error("A page can't be written for a day that hasn't come yet.");
             if (body.Mood is < 1 or > 5) return Error("A mood goes from 1 to 5.");
             who.Pages[body.Day!] = new JsonObject
             {
