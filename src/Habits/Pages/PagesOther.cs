@@ -58,7 +58,7 @@ public sealed class HabitsPage : UserControl
             // side as weeks.
             foreach (var week in Model.CalendarWeeks(today, 12))
             {
-                var row = new StackPanel { Spacing = 3 };
+                var column = new StackPanel { Spacing = 3 };
                 foreach (var d in week)
                 {
                     var done = h.Days.Contains(Model.DayOf(d));
@@ -81,10 +81,10 @@ public sealed class HabitsPage : UserControl
                             await window.AfterAsync(await App.Api.CheckAsync(h.Id, day, !done), null);
                     }
 
-                    row.Children.Add(cell);
+                    column.Children.Add(cell);
                 }
 
-                calendar.Children.Add(row);
+                calendar.Children.Add(column);
             }
 
             var edit = Ui.Plain(L10n.L("edit"), async (_, _) => await FormAsync(h));
