@@ -71,7 +71,7 @@ public class SignInTests
         Click(Dialog(window), "Cancel");
         Until(() => window.OwnedWindows.Count == 0);
         // A new Account over the same settings folder is the program started again.
-        Assert.True(new Account("habits", App.Settings).SignedIn);
+        Assert.True(new Account(App.AppId, App.Settings).SignedIn);
         // A keyring prompt nobody answers: secret-tool never exits, and after five seconds the
         // token file answers instead.
         var keyring = Directory.CreateTempSubdirectory("habits-keyring").FullName;
@@ -81,7 +81,7 @@ public class SignInTests
         Environment.SetEnvironmentVariable("PATH", keyring + ":" + path);
         try
         {
-            var restarted = Task.Run(() => new Account("habits", App.Settings).SignedIn);
+            var restarted = Task.Run(() => new Account(App.AppId, App.Settings).SignedIn);
             Assert.True(restarted.Wait(TimeSpan.FromSeconds(15)) && restarted.Result);
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
@@ -89,7 +89,7 @@ public class SignInTests
         Click(window, "Sign out");
         Click(Dialog(window), "Sign out");
         Until(() => Shows(window, "Guest"));
-        Assert.False(new Account("habits", App.Settings).SignedIn);
+        Assert.False(new Account(App.AppId, App.Settings).SignedIn);
         window.Close();
     }
 
