@@ -69,14 +69,15 @@ public sealed class MainWindow : Window
         var size = StartArgument("--size")?.Split('x');
         Width = size is { Length: 2 } && int.TryParse(size[0], out var w) ? w : 1100;
         Height = size is { Length: 2 } && int.TryParse(size[1], out var h) ? h : 800;
+        // Each label keeps its text's key, so Show can write it again in another language.
         foreach (var (tag, label) in new[] {
-            ("today", L10n.L("tab_today")), ("habits", L10n.L("tab_habits")),
-            ("journal", L10n.L("tab_journal")), ("account", L10n.L("dq_account"))
+            ("today", "tab_today"), ("habits", "tab_habits"),
+            ("journal", "tab_journal"), ("account", "dq_account")
         })
         {
             nav.Items.Add(new ListBoxItem
             {
-                Content = new TextBlock { Text = label, FontSize = 15, Margin = new Thickness(8, 6) },
+                Content = new TextBlock { Text = L10n.L(label), Tag = label, FontSize = 15, Margin = new Thickness(8, 6) },
                 Tag = tag,
             });
         }
@@ -266,8 +267,8 @@ public sealed class MainWindow : Window
     public void Show(string tag)
     {
         // The labels follow the language, which a sign-in can change.
-        foreach (var item in nav.Items.OfType<ListBoxItem>())
-            ((TextBlock)item.Content!).Text = L10n.L(item.Tag as string == "account" ? "dq_account" : "tab_" + item.Tag);
+        foreach (var label in nav.Items.OfType<ListBoxItem>().Select(item => (TextBlock)item.Content!))
+            label.Text = L10n.L((string)label.Tag!);
         // The account page is always reachable, whether or not the person is signed in or the data
         // has loaded.
         if (tag == "account")
